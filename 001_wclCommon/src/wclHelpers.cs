@@ -10,6 +10,11 @@ namespace wclCommon
     private const short FACILITY_WIN32 = 7;
 
     /// <summary>
+    /// Where GetErrorInfo loads the error list from: an internet address or a local file.
+    /// </summary>
+    public static String ErrorInfoAddress = "https://www.errors.example/errors.xml";
+
+    /// <summary>
     /// With Unique set, the process id is appended as eight hex digits, for example "Name" plus
     /// "000004D2" for id 1234, so each process gets its own mutex.
     /// </summary>
@@ -30,8 +35,8 @@ namespace wclCommon
     }
 
     /// <summary>
-    /// Loads the error list over the network on every call; any load or parse failure, or a missing
-    /// attribute, returns false with all outputs empty.
+    /// Loads the error list from ErrorInfoAddress on every call; any load or parse failure, or a
+    /// missing attribute, returns false with all outputs empty.
     /// </summary>
     public static Boolean GetErrorInfo(Int32 Error,
       out String Framework, out String Category, out String Constant,
@@ -49,7 +54,7 @@ namespace wclCommon
       try
       {
         Errors.XmlResolver = null;
-        Errors.Load("https://www.errors.example/errors.xml");
+        Errors.Load(ErrorInfoAddress);
 
         XmlElement Root = Errors.DocumentElement;
 
@@ -101,7 +106,13 @@ namespace wclCommon
         }
       }
       catch
-      { }
+      {
+        // A missing attribute may fail after some outputs were already filled in.
+        Framework = "";
+        Category = "";
+        Constant = "";
+        Description = "";
+      }
 
       return R;
     }

@@ -480,7 +480,7 @@ namespace wclCommon
     private static wclMessageBroadcaster Broadcaster = null;
     private static int RefCnt = 0;
 
-    internal static wclMessageSynchronizationKind SyncMethod = wclMessageSynchronizationKind.wmskNone;
+    internal static wclMessageSynchronizationKind SyncMethod = wclMessageSynchronizationKind.skMessages;
 
     public wclMessageBroadcaster()
     {

@@ -284,5 +284,247 @@ public interface IConnectionProfileAsyncOperation {
   [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
   int  GetResults ( [MarshalAs(UnmanagedType.Interface)] out IConnectionProfile results );
 }
+//****************************************************************
+
+[ComImport]
+[Guid("e4f0c96a-0571-59f4-a9a9-afac3e61caa0")]
+[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+public interface IConnectionProfileAsyncOperationCompletedHandler {
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  Invoke ( [In][MarshalAs(UnmanagedType.Interface)] IConnectionProfileAsyncOperation asyncInfo , [In][MarshalAs(UnmanagedType.U4)] AsyncStatus status );
+}
+
+//****************************************************************
+
+[ComImport]
+[Guid("977A8B8C-3885-40F3-8851-42CD2BD568BB")]
+[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+public interface IDataPlanStatus {
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  GetIids ( [MarshalAs(UnmanagedType.U4)] out uint iidCount , [MarshalAs(UnmanagedType.LPArray,SizeParamIndex = 0)] out Guid[] iids );
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  GetRuntimeClassName ( [MarshalAs(UnmanagedType.SysInt)] out IntPtr className );
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  GetTrustLevel ( [MarshalAs(UnmanagedType.U4)] out TrustLevel trust );
+}
+
+//****************************************************************
+
+[ComImport]
+[Guid("C1431DD3-B146-4D39-B959-0C69B096C512")]
+[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+public interface IDataUsage {
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  GetIids ( [MarshalAs(UnmanagedType.U4)] out uint iidCount , [MarshalAs(UnmanagedType.LPArray,SizeParamIndex = 0)] out Guid[] iids );
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  GetRuntimeClassName ( [MarshalAs(UnmanagedType.SysInt)] out IntPtr className );
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  GetTrustLevel ( [MarshalAs(UnmanagedType.U4)] out TrustLevel trust );
+}
+
+//****************************************************************
+
+[ComImport]
+[Guid("D6269732-3B7F-46A7-B40B-4FDCA2A2C693")]
+[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+public interface IDeferral {
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  GetIids ( [MarshalAs(UnmanagedType.U4)] out uint iidCount , [MarshalAs(UnmanagedType.LPArray,SizeParamIndex = 0)] out Guid[] iids );
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  GetRuntimeClassName ( [MarshalAs(UnmanagedType.SysInt)] out IntPtr className );
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  GetTrustLevel ( [MarshalAs(UnmanagedType.U4)] out TrustLevel trust );
+}
+
+//****************************************************************
+
+[ComImport]
+[Guid("ABA0FB95-4398-489D-8E44-E6130927011F")]
+[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+public interface IDeviceInformation {
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  GetIids ( [MarshalAs(UnmanagedType.U4)] out uint iidCount , [MarshalAs(UnmanagedType.LPArray,SizeParamIndex = 0)] out Guid[] iids );
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  GetRuntimeClassName ( [MarshalAs(UnmanagedType.SysInt)] out IntPtr className );
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  GetTrustLevel ( [MarshalAs(UnmanagedType.U4)] out TrustLevel trust );
+}
+
+//****************************************************************
+
+[ComImport]
+[Guid("85138C02-4EE6-4914-8370-107A39144C0E")]
+[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+public interface IDeviceInformationCustomPairing {
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  GetIids ( [MarshalAs(UnmanagedType.U4)] out uint iidCount , [MarshalAs(UnmanagedType.LPArray,SizeParamIndex = 0)] out Guid[] iids );
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  GetRuntimeClassName ( [MarshalAs(UnmanagedType.SysInt)] out IntPtr className );
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  GetTrustLevel ( [MarshalAs(UnmanagedType.U4)] out TrustLevel trust );
+}
+
+//****************************************************************
+
+[ComImport]
+[Guid("8F315305-D972-44B7-A37E-9E822C78213B")]
+[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+public interface IDeviceInformationUpdate {
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  GetIids ( [MarshalAs(UnmanagedType.U4)] out uint iidCount , [MarshalAs(UnmanagedType.LPArray,SizeParamIndex = 0)] out Guid[] iids );
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  GetRuntimeClassName ( [MarshalAs(UnmanagedType.SysInt)] out IntPtr className );
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  GetTrustLevel ( [MarshalAs(UnmanagedType.U4)] out TrustLevel trust );
+}
+
+//****************************************************************
+
+[ComImport]
+[Guid("C9EAB97D-8F6B-4F96-A9F4-ABC814E22271")]
+[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+public interface IDeviceWatcher {
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  GetIids ( [MarshalAs(UnmanagedType.U4)] out uint iidCount , [MarshalAs(UnmanagedType.LPArray,SizeParamIndex = 0)] out Guid[] iids );
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  GetRuntimeClassName ( [MarshalAs(UnmanagedType.SysInt)] out IntPtr className );
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  GetTrustLevel ( [MarshalAs(UnmanagedType.U4)] out TrustLevel trust );
+}
+
+//****************************************************************
+
+[ComImport]
+[Guid("2f13c006-a03a-5f69-b090-75a43e33423e")]
+[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+public interface IHSTRINGVectorView {
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  GetIids ( [MarshalAs(UnmanagedType.U4)] out uint iidCount , [MarshalAs(UnmanagedType.LPArray,SizeParamIndex = 0)] out Guid[] iids );
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  GetRuntimeClassName ( [MarshalAs(UnmanagedType.SysInt)] out IntPtr className );
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  GetTrustLevel ( [MarshalAs(UnmanagedType.U4)] out TrustLevel trust );
+}
+
+//****************************************************************
+
+[ComImport]
+[Guid("3B542E03-5388-496C-A8A3-AFFD39AEC2E6")]
+[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+public interface INetworkAdapter {
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  GetIids ( [MarshalAs(UnmanagedType.U4)] out uint iidCount , [MarshalAs(UnmanagedType.LPArray,SizeParamIndex = 0)] out Guid[] iids );
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  GetRuntimeClassName ( [MarshalAs(UnmanagedType.SysInt)] out IntPtr className );
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  GetTrustLevel ( [MarshalAs(UnmanagedType.U4)] out TrustLevel trust );
+}
+
+//****************************************************************
+
+[ComImport]
+[Guid("7CA07E8D-917B-4B5F-B84D-28F7A5AC5402")]
+[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+public interface INetworkSecuritySettings {
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  GetIids ( [MarshalAs(UnmanagedType.U4)] out uint iidCount , [MarshalAs(UnmanagedType.LPArray,SizeParamIndex = 0)] out Guid[] iids );
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  GetRuntimeClassName ( [MarshalAs(UnmanagedType.SysInt)] out IntPtr className );
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  GetTrustLevel ( [MarshalAs(UnmanagedType.U4)] out TrustLevel trust );
+}
+
+//****************************************************************
+
+[ComImport]
+[Guid("CC254827-4B3D-438F-9232-10C76BC7E038")]
+[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+public interface IRandomAccessStreamWithContentType {
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  GetIids ( [MarshalAs(UnmanagedType.U4)] out uint iidCount , [MarshalAs(UnmanagedType.LPArray,SizeParamIndex = 0)] out Guid[] iids );
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  GetRuntimeClassName ( [MarshalAs(UnmanagedType.SysInt)] out IntPtr className );
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  GetTrustLevel ( [MarshalAs(UnmanagedType.U4)] out TrustLevel trust );
+}
+
+//****************************************************************
+
+[ComImport]
+[Guid("d26b2819-897f-5c7d-84d6-56d796561431")]
+[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+public interface IStreamAsyncOperationWithProgress {
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  GetIids ( [MarshalAs(UnmanagedType.U4)] out uint iidCount , [MarshalAs(UnmanagedType.LPArray,SizeParamIndex = 0)] out Guid[] iids );
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  GetRuntimeClassName ( [MarshalAs(UnmanagedType.SysInt)] out IntPtr className );
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  GetTrustLevel ( [MarshalAs(UnmanagedType.U4)] out TrustLevel trust );
+}
+
+//****************************************************************
+
+[ComImport]
+[Guid("69A22CF3-FC7B-4857-AF38-F6E7DE6A5B49")]
+[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+public interface IStreamSocket {
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  GetIids ( [MarshalAs(UnmanagedType.U4)] out uint iidCount , [MarshalAs(UnmanagedType.LPArray,SizeParamIndex = 0)] out Guid[] iids );
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  GetRuntimeClassName ( [MarshalAs(UnmanagedType.SysInt)] out IntPtr className );
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  GetTrustLevel ( [MarshalAs(UnmanagedType.U4)] out TrustLevel trust );
+}
+
+//****************************************************************
+
+[ComImport]
+[Guid("FF513437-DF9F-4DF0-BF82-0EC5D7B35AAE")]
+[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+public interface IStreamSocketListener {
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  GetIids ( [MarshalAs(UnmanagedType.U4)] out uint iidCount , [MarshalAs(UnmanagedType.LPArray,SizeParamIndex = 0)] out Guid[] iids );
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  GetRuntimeClassName ( [MarshalAs(UnmanagedType.SysInt)] out IntPtr className );
+  [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
+  int  GetTrustLevel ( [MarshalAs(UnmanagedType.U4)] out TrustLevel trust );
+}
+
+//****************************************************************
+
+public enum TrustLevel { BaseTrust = 0, PartialTrust = 1, FullTrust = 2 }
+
+public enum AsyncStatus { Started = 0, Completed = 1, Canceled = 2, Error = 3 }
+
+public enum NetworkCostType { Unknown = 0, Unrestricted = 1, Fixed = 2, Variable = 3 }
+
+public enum NetworkConnectivityLevel { None = 0, LocalAccess = 1, ConstrainedInternetAccess = 2, InternetAccess = 3 }
+
+[Flags]
+public enum RoamingStates : uint { None = 0x0, NotRoaming = 0x1, Roaming = 0x2 }
+
+[Flags]
+public enum DevicePairingKinds : uint { None = 0x0, ConfirmOnly = 0x1, DisplayPin = 0x2, ProvidePin = 0x4, ConfirmPinMatch = 0x8,
+  ProvidePasswordCredential = 0x10, ProvideAddress = 0x20 }
+
+public enum DevicePairingResultStatus { Paired = 0, NotReadyToPair = 1, NotPaired = 2, AlreadyPaired = 3, ConnectionRejected = 4,
+  TooManyConnections = 5, HardwareFailure = 6, AuthenticationTimeout = 7, AuthenticationNotAllowed = 8, AuthenticationFailure = 9,
+  NoSupportedProfiles = 10, ProtectionLevelCouldNotBeMet = 11, AccessDenied = 12, InvalidCeremonyData = 13, PairingCanceled = 14,
+  OperationAlreadyInProgress = 15, RequiredHandlerNotRegistered = 16, RejectedByHandler = 17, RemoteDeviceHasAssociation = 18,
+  Failed = 19 }
+
+public enum DevicePairingProtectionLevel { Default = 0, None = 1, Encryption = 2, EncryptionAndAuthentication = 3 }
+
+public enum DeviceUnpairingResultStatus { Unpaired = 0, AlreadyUnpaired = 1, OperationAlreadyInProgress = 2, AccessDenied = 3, Failed = 4 }
+
+public enum SocketQualityOfService { Normal = 0, LowLatency = 1 }
+
+/// <summary>
+/// Windows.Foundation.TimeSpan: a single 64-bit count of 100-nanosecond ticks.
+/// </summary>
+[StructLayout(LayoutKind.Sequential)]
+public struct TimeSpan {
+  public Int64 Duration;
+}
 }
 }

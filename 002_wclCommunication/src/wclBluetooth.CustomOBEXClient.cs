@@ -71,7 +71,7 @@ namespace wclCommunication
             // send the buffer data
             int Result = Write(Buffer);
             // check for writing error
-            if (Result != wclCommunicationErrors.WCL_E_SUCCESS)
+            if (Result != wclErrors.WCL_E_SUCCESS)
             {
                 FRequest = FPrevRequest;
                 FPrevRequest = wclObex.wcl_OBEX_OPCODE_RESERVED;
@@ -99,7 +99,7 @@ namespace wclCommunication
                     // save the stream and clear it
                     Stream Stream = FStream;
                     FStream = null;
-                    DoPutComplete(wclCommunicationErrors.WCL_E_OBEX_TRANSFER_CANCELED, Desc, Stream);
+                    DoPutComplete(wclConnectionErrors.WCL_E_OBEX_OPERATION_TERMINATED_BY_USER, Desc, Stream);
                     break;
                 case wclObex.wcl_OBEX_OPCODE_GET: // operation has aborted while Get operation
                     // save the stream and clear it
@@ -108,11 +108,11 @@ namespace wclCommunication
                     // clear description and size
                     FSize = 0;
                     FDescription = "";
-                    DoGetComplete(wclCommunicationErrors.WCL_E_OBEX_TRANSFER_CANCELED, Desc, Stream);
+                    DoGetComplete(wclConnectionErrors.WCL_E_OBEX_OPERATION_TERMINATED_BY_USER, Desc, Stream);
                     break;
                 case wclObex.wcl_OBEX_OPCODE_SETPATH: // operation has aborted while Set Path operation
                     // clear Set Path result
-                    DoSetPathComplete(wclCommunicationErrors.WCL_E_OBEX_TRANSFER_CANCELED, Desc);
+                    DoSetPathComplete(wclConnectionErrors.WCL_E_OBEX_OPERATION_TERMINATED_BY_USER, Desc);
                     break;
             }
 
@@ -139,12 +139,12 @@ namespace wclCommunication
                 FConnectionId = wclObex.GetConnectionId(ref Buffer, Len, 7);
                 // client is connected now
                 FConnected = true;
-                Error = wclCommunicationErrors.WCL_E_SUCCESS;
+                Error = wclErrors.WCL_E_SUCCESS;
             }
             else
                 if (OrigStatus == wclObex.wcl_OBEX_RESPONSE_SUCCESS)
                     // the response is too short to carry the connection parameters
-                    Error = wclCommunicationErrors.WCL_E_INVALID_ARGUMENT;
+                    Error = wclErrors.WCL_E_INVALID_ARGUMENT;
                 else
                     // decoding the error
                     Error = wclObex.DecodeError(OrigStatus);
@@ -168,11 +168,11 @@ namespace wclCommunication
             {
                 // client is disconnected now
                 InitParameters();
-                Error = wclCommunicationErrors.WCL_E_SUCCESS;
+                Error = wclErrors.WCL_E_SUCCESS;
             }
             else
                 // disconnecton error
-                Error = wclCommunicationErrors.WCL_E_OBEX_DISCONNECT_ERROR;
+                Error = wclConnectionErrors.WCL_E_OBEX_UNEXPECTED;
 
             DoDisconnect(Error, Desc);
         }
@@ -242,7 +242,7 @@ namespace wclCommunication
                     {
                         int Error = ExecuteAbort();
                         // check for the execution error
-                        if (Error != wclCommunicationErrors.WCL_E_SUCCESS)
+                        if (Error != wclErrors.WCL_E_SUCCESS)
                         {
                             FRequest = wclObex.wcl_OBEX_OPCODE_RESERVED;
                             // save the stream and clear it
@@ -273,7 +273,7 @@ namespace wclCommunication
 
                         int Error = Write(Buffer2);
                         // check for the writing error
-                        if (Error != wclCommunicationErrors.WCL_E_SUCCESS)
+                        if (Error != wclErrors.WCL_E_SUCCESS)
                         {
                             FRequest = wclObex.wcl_OBEX_OPCODE_RESERVED;
                             // save the stream and clear it
@@ -330,7 +330,7 @@ namespace wclCommunication
                 {
                     int Error = ExecuteAbort();
                     // check for the execution error
-                    if (Error != wclCommunicationErrors.WCL_E_SUCCESS)
+                    if (Error != wclErrors.WCL_E_SUCCESS)
                     {
                         FRequest = wclObex.wcl_OBEX_OPCODE_RESERVED;
                         // save the stream and clear it
@@ -391,7 +391,7 @@ namespace wclCommunication
 
                     int Error = Write(Buffer2);
                     // check for the writing error
-                    if (Error != wclCommunicationErrors.WCL_E_SUCCESS)
+                    if (Error != wclErrors.WCL_E_SUCCESS)
                     {
                         FRequest = wclObex.wcl_OBEX_OPCODE_RESERVED;
                         // save the stream and clear it
@@ -461,11 +461,11 @@ namespace wclCommunication
         {
             // check if we already connected
             if (FConnected)
-                return wclCommunicationErrors.WCL_E_OBEX_CONNECTED;
+                return wclConnectionErrors.WCL_E_OBEX_CONNECTED;
 
             // check if we could send a request
             if (FRequest != wclObex.wcl_OBEX_OPCODE_RESERVED)
-                return wclCommunicationErrors.WCL_E_OBEX_BUSY;
+                return wclConnectionErrors.WCL_E_OBEX_OPERATION_IN_PROGRESS;
 
             // calculate the packet length
             ushort Len = 7;
@@ -508,7 +508,7 @@ namespace wclCommunication
             // send the data buffer
             int Result = Write(Buffer);
             // check for writing error
-            if (Result != wclCommunicationErrors.WCL_E_SUCCESS)
+            if (Result != wclErrors.WCL_E_SUCCESS)
                 FRequest = wclObex.wcl_OBEX_OPCODE_RESERVED;
 
             return Result;
@@ -518,15 +518,15 @@ namespace wclCommunication
         {
             // check if we are connected
             if (!FConnected)
-                return wclCommunicationErrors.WCL_E_OBEX_NOT_CONNECTED;
+                return wclConnectionErrors.WCL_E_OBEX_NOT_CONNECTED;
 
             // check if we could send a request
             if (FRequest != wclObex.wcl_OBEX_OPCODE_RESERVED)
-                return wclCommunicationErrors.WCL_E_OBEX_BUSY;
+                return wclConnectionErrors.WCL_E_OBEX_OPERATION_IN_PROGRESS;
 
             // check if there is idiot stream
             if (Stream == null)
-                return wclCommunicationErrors.WCL_E_INVALID_ARGUMENT;
+                return wclErrors.WCL_E_INVALID_ARGUMENT;
 
             // init send operation request
             FRequest = wclObex.wcl_OBEX_OPCODE_GET;
@@ -569,7 +569,7 @@ namespace wclCommunication
             // send the packet
             int Result = Write(Buffer);
             // check for writing error
-            if (Result != wclCommunicationErrors.WCL_E_SUCCESS)
+            if (Result != wclErrors.WCL_E_SUCCESS)
             {
                 FRequest = wclObex.wcl_OBEX_OPCODE_RESERVED;
                 FStream = null;
@@ -582,11 +582,11 @@ namespace wclCommunication
         {
             // check if we are connected
             if (!FConnected)
-                return wclCommunicationErrors.WCL_E_OBEX_NOT_CONNECTED;
+                return wclConnectionErrors.WCL_E_OBEX_NOT_CONNECTED;
 
             // check if we could send a request
             if (FRequest != wclObex.wcl_OBEX_OPCODE_RESERVED)
-                return wclCommunicationErrors.WCL_E_OBEX_BUSY;
+                return wclConnectionErrors.WCL_E_OBEX_OPERATION_IN_PROGRESS;
 
             FRequest = wclObex.wcl_OBEX_OPCODE_PUT;
             if (Stream != null)
@@ -693,7 +693,7 @@ namespace wclCommunication
             // send the first packet
             int Result = Write(Buffer);
             // check for writing error
-            if (Result != wclCommunicationErrors.WCL_E_SUCCESS)
+            if (Result != wclErrors.WCL_E_SUCCESS)
             {
                 FRequest = wclObex.wcl_OBEX_OPCODE_RESERVED;
                 FStream = null;
@@ -706,18 +706,18 @@ namespace wclCommunication
         {
             // check if we are connected
             if (!FConnected)
-                return wclCommunicationErrors.WCL_E_OBEX_NOT_CONNECTED;
+                return wclConnectionErrors.WCL_E_OBEX_NOT_CONNECTED;
 
             // check if we could send a request
             if (FRequest != wclObex.wcl_OBEX_OPCODE_RESERVED)
-                return wclCommunicationErrors.WCL_E_OBEX_BUSY;
+                return wclConnectionErrors.WCL_E_OBEX_OPERATION_IN_PROGRESS;
 
             // request for moving up should not create
             // and name should not to be empty
             if ((Dir == "..") || (Dir == ""))
             {
                 if (Create)
-                    return wclCommunicationErrors.WCL_E_INVALID_ARGUMENT;
+                    return wclErrors.WCL_E_INVALID_ARGUMENT;
             }
 
             // calculate the packet length
@@ -760,7 +760,7 @@ namespace wclCommunication
             // send the buffer data
             int Result = Write(Buffer);
             // check for writing error
-            if (Result != wclCommunicationErrors.WCL_E_SUCCESS)
+            if (Result != wclErrors.WCL_E_SUCCESS)
                 FRequest = wclObex.wcl_OBEX_OPCODE_RESERVED;
 
             return Result;
@@ -884,25 +884,25 @@ namespace wclCommunication
                 switch (FRequest)
                 {
                     case wclObex.wcl_OBEX_OPCODE_DISCONNECT:
-                        DoDisconnect(wclCommunicationErrors.WCL_E_SUCCESS, "");
+                        DoDisconnect(wclErrors.WCL_E_SUCCESS, "");
                         Descon = true;
                         break;
                     case wclObex.wcl_OBEX_OPCODE_PUT:
-                        DoPutComplete(wclCommunicationErrors.WCL_E_OBEX_CONNECTION_CLOSED, "", FStream);
+                        DoPutComplete(wclConnectionErrors.WCL_E_OBEX_OPERATION_TERMINATED_BY_DISCONNECT, "", FStream);
                         break;
                     case wclObex.wcl_OBEX_OPCODE_GET:
-                        DoGetComplete(wclCommunicationErrors.WCL_E_OBEX_CONNECTION_CLOSED, FDescription, FStream);
+                        DoGetComplete(wclConnectionErrors.WCL_E_OBEX_OPERATION_TERMINATED_BY_DISCONNECT, FDescription, FStream);
                         break;
                     case wclObex.wcl_OBEX_OPCODE_SETPATH:
-                        DoSetPathComplete(wclCommunicationErrors.WCL_E_OBEX_CONNECTION_CLOSED, "");
+                        DoSetPathComplete(wclConnectionErrors.WCL_E_OBEX_OPERATION_TERMINATED_BY_DISCONNECT, "");
                         break;
                 }
                 if (!Descon)
-                    DoDisconnect(wclCommunicationErrors.WCL_E_OBEX_TRANSPORT_ERROR, "");
+                    DoDisconnect(wclConnectionErrors.WCL_E_OBEX_DISCONNECTED, "");
             }
             else
                 if (FRequest == wclObex.wcl_OBEX_OPCODE_CONNECT)
-                    DoConnect(wclCommunicationErrors.WCL_E_OBEX_CONNECTION_CLOSED, "");
+                    DoConnect(wclConnectionErrors.WCL_E_OBEX_OPERATION_TERMINATED_BY_DISCONNECT, "");
 
             // clear the class info
             InitParameters();
@@ -932,31 +932,31 @@ namespace wclCommunication
         {
             // check if the client is connected
             if (!FConnected)
-                return wclCommunicationErrors.WCL_E_OBEX_NOT_CONNECTED;
+                return wclConnectionErrors.WCL_E_OBEX_NOT_CONNECTED;
 
             // check for operation
             if ((FRequest != wclObex.wcl_OBEX_OPCODE_GET) && (FRequest != wclObex.wcl_OBEX_OPCODE_PUT))
-                return wclCommunicationErrors.WCL_E_OBEX_NO_OPERATION;
+                return wclConnectionErrors.WCL_E_OBEX_INVALID_OPERATION_SEQUENCE;
 
             // check if we already abort operation
             if (FAbort)
-                return wclCommunicationErrors.WCL_E_OBEX_BUSY;
+                return wclConnectionErrors.WCL_E_OBEX_OPERATION_IN_PROGRESS;
 
             FAbort = true;
             FAbortDescription = Description;
 
-            return wclCommunicationErrors.WCL_E_SUCCESS;
+            return wclErrors.WCL_E_SUCCESS;
         }
 
         public int Disconnect(string Description)
         {
             // check if we are connected
             if (!FConnected)
-                return wclCommunicationErrors.WCL_E_OBEX_NOT_CONNECTED;
+                return wclConnectionErrors.WCL_E_OBEX_NOT_CONNECTED;
 
             // check if we could send a request now
             if (FRequest != wclObex.wcl_OBEX_OPCODE_RESERVED)
-                return wclCommunicationErrors.WCL_E_OBEX_BUSY;
+                return wclConnectionErrors.WCL_E_OBEX_OPERATION_IN_PROGRESS;
 
             // calculate the packet length
             ushort Len = 3;
@@ -985,7 +985,7 @@ namespace wclCommunication
             // send the packet
             int Result = Write(Buffer);
             // check for writing error
-            if (Result != wclCommunicationErrors.WCL_E_SUCCESS)
+            if (Result != wclErrors.WCL_E_SUCCESS)
                 FRequest = wclObex.wcl_OBEX_OPCODE_RESERVED;
 
             return Result;

@@ -1,5 +1,7 @@
 using System.IO;
 
+using wclCommon;
+
 namespace wclCommunication
 {
     public abstract class wclObexFileClient : wclCustomObexClient
@@ -38,7 +40,7 @@ namespace wclCommunication
         {
             // check arguments
             if ((Name == "") || (Stream == null))
-                return wclCommunicationErrors.WCL_E_INVALID_ARGUMENT;
+                return wclErrors.WCL_E_INVALID_ARGUMENT;
 
             return Put(Name, "", Description, Stream, null);
         }

@@ -4,6 +4,21 @@ using System;
 using wclCommon;
 
     /// <summary>
+    /// States are listed in lifecycle order: disconnected, preparing, connecting, connected,
+    /// disconnecting, then back to disconnected.
+    /// </summary>
+    public enum wclClientState { csDisconnected, csPreparing, csConnecting, csConnected, csDisconnecting };
+
+    /// <summary>
+    /// Error reports whether the connection attempt succeeded.
+    /// </summary>
+    public delegate void wclClientConnectionConnectEvent(object Sender, int Error);
+    /// <summary>
+    /// Reason holds the code explaining why the connection closed.
+    /// </summary>
+    public delegate void wclClientConnectionDisconnectEvent(object Sender, int Reason);
+
+    /// <summary>
     /// Client connection whose background thread connects, communicates and disconnects, while
     /// state changes and events happen on the owning thread.
     /// </summary>
@@ -253,7 +268,7 @@ using wclCommon;
             // Disconnect is only valid while connecting or connected; any other state returns an
             // error without side effects.
             if (FState != wclClientState.csConnecting && FState != wclClientState.csConnected)
-                return wclConnectionErrors.WCL_E_CONNECTION_NOT_CONNECTED;
+                return wclConnectionErrors.WCL_E_CONNECTION_NOT_ACTIVE;
             
             InternalDisconnect(wclErrors.WCL_E_SUCCESS);
             return wclErrors.WCL_E_SUCCESS;

@@ -77,7 +77,7 @@ using wclCommon;
         {
             Size = 0;
             if (State != wclClientState.csConnected)
-                return wclConnectionErrors.WCL_E_CONNECTION_NOT_CONNECTED;
+                return wclConnectionErrors.WCL_E_CONNECTION_NOT_ACTIVE;
             return HalGetReadBufferSize(out Size);
         }
 
@@ -85,21 +85,21 @@ using wclCommon;
         {
             Size = 0;
             if (State != wclClientState.csConnected)
-			    return wclConnectionErrors.WCL_E_CONNECTION_NOT_CONNECTED;
+			    return wclConnectionErrors.WCL_E_CONNECTION_NOT_ACTIVE;
             return HalGetWriteBufferSize(out Size);
         }
 
 	    public int SetReadBufferSize(uint Size)
         {
             if (State != wclClientState.csConnected)
-			    return wclConnectionErrors.WCL_E_CONNECTION_NOT_CONNECTED;
+			    return wclConnectionErrors.WCL_E_CONNECTION_NOT_ACTIVE;
 		    return HalSetReadBufferSize(Size);
         }
 
 	    public int SetWriteBufferSize(uint Size)
         {
             if (State != wclClientState.csConnected)
-                return wclConnectionErrors.WCL_E_CONNECTION_NOT_CONNECTED;
+                return wclConnectionErrors.WCL_E_CONNECTION_NOT_ACTIVE;
             return HalSetWriteBufferSize(Size);
         }
 
@@ -110,7 +110,7 @@ using wclCommon;
         {
             Written = 0;
             if (State != wclClientState.csConnected)
-                return wclConnectionErrors.WCL_E_CONNECTION_NOT_CONNECTED;
+                return wclConnectionErrors.WCL_E_CONNECTION_NOT_ACTIVE;
             if (Data == null || Data.Length == 0)
                 return wclErrors.WCL_E_INVALID_ARGUMENT;
             return HalWrite(Data, out Written);
