@@ -169,7 +169,7 @@ namespace wclCommon
           return WAIT_FAILED;
       }
 
-      wclApcThread Thread = ApcThread;
+      wclApcThread Thread = Alertable ? ApcThread : null;
       if (Alertable)
         Waits[Count] = Thread.Signal;
       else if (Count == 0)
