@@ -23,6 +23,7 @@ namespace wclTests
         {
             public int Reads;
             public int SetPathResult = -1;
+            public string SetPathDescription;
 
             public wclTestObexClient(wclClientDataConnection Connection) : base(Connection) { }
 
@@ -34,6 +35,7 @@ namespace wclTests
 
             protected override void DoSetPathComplete(int Error, string Description)
             {
+                SetPathDescription = Description;
                 SetPathResult = Error;
             }
 
@@ -45,7 +47,8 @@ namespace wclTests
         }
 
         /// <summary>
-        /// A device that answers CONNECT with its response cut in two writes.
+        /// A device that answers CONNECT with its response cut in two writes, and SETPATH with a
+        /// description.
         /// </summary>
         private class wclSlowDevice : wclCustomServerClientDataProcessor
         {
@@ -53,6 +56,15 @@ namespace wclTests
 
             protected override void ProcessData(byte[] Data)
             {
+                if (Data[0] == wclObex.wcl_OBEX_OPCODE_SETPATH)
+                {
+                    byte[] Answer = new byte[30];
+                    ushort Pos = 3;
+                    wclObex.AddPacketId(0xA0, 30, ref Answer);
+                    wclObex.AddDescription("Now in docs", ref Answer, ref Pos);
+                    Write(Answer);
+                    return;
+                }
                 byte[] Res = new byte[] { 0xA0, 0, 12, 0x10, 0, 0x01, 0x00, 0xCB, 0, 0, 0, 7 };
                 Write(new byte[] { Res[0], Res[1], Res[2], Res[3] });
                 Thread.Sleep(200);
@@ -168,6 +180,17 @@ namespace wclTests
                 Assert.Equal(0, Obex.Disconnect("bye"));
                 Assert.Equal(0, Results.Wait("disconnect"));
                 Assert.False(Obex.Connected);
+
+                // disposed, the client leaves the link, whose data reaches OnData again
+                wclClientDataConnection Link = Obex.Connection;
+                byte[] Answer = null;
+                Link.OnData += (Sender, Received) => Answer = Received;
+                Obex.Dispose();
+                Assert.Null(Link.Processor);
+                uint Written;
+                Assert.Equal(0, Link.Write(new byte[] { 0x80, 0, 7, 0x10, 0, 0, 255 }, out Written));
+                Assert.True(Pump(() => Answer != null));
+                Assert.Equal(0xA0, Answer[0]);
             });
         }
 
@@ -232,6 +255,11 @@ namespace wclTests
                 Assert.Equal(0, Results.Wait("connect"));
                 Assert.True(Obex.Reads >= 2);
                 Assert.True(Obex.Connected);
+
+                Assert.Equal(0, Obex.ChangeFolder("docs", false));
+                Assert.True(Pump(() => Obex.SetPathResult != -1));
+                Assert.Equal(0, Obex.SetPathResult);
+                Assert.Equal("Now in docs", Obex.SetPathDescription);
             }, (Connection) => new wclSlowDevice(Connection));
         }
 

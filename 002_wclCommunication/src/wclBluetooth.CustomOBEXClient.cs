@@ -426,7 +426,7 @@ namespace wclCommunication
             // get the response length
             ushort Len = (ushort)((Buffer[1] << 8) + Buffer[2]);
             // get the response description
-            string Desc = wclObex.GetDescription(ref Buffer, Len, 7);
+            string Desc = wclObex.GetDescription(ref Buffer, Len, 3);
 
             DoSetPathComplete(wclObex.DecodeError(OrigStatus), Desc);
         }
@@ -906,6 +906,8 @@ namespace wclCommunication
 
             // clear the class info
             InitParameters();
+
+            base.Free();
         }
 
         #endregion
