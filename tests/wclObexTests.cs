@@ -243,6 +243,20 @@ namespace wclTests
                 Assert.Equal(0, Obex.Get("text/x-vcard", new MemoryStream()));
                 Assert.Equal(0, Results.Wait("get"));
                 Assert.Equal(Objects[0].Data.Length, Results.Got.Length);
+
+                // an abort asked for as the final response comes in ends with that transfer
+                int Late = -1;
+                Obex.OnProgress += (Sender, Size, Position) =>
+                {
+                    if (Late == -1 && Size == 10 && Position == Size)
+                        Late = Obex.Abort("late");
+                };
+                Assert.Equal(0, Obex.Put("small.bin", "", new MemoryStream(Data(10))));
+                Assert.Equal(0, Results.Wait("put"));
+                Assert.Equal(0, Late);
+                Assert.Equal(0, Obex.Put("next.bin", "", new MemoryStream(Data(10))));
+                Assert.Equal(0, Results.Wait("put"));
+                Assert.Equal(3, Objects.Count);
             });
         }
 

@@ -305,6 +305,9 @@ namespace wclCommunication
                 // clear description and size
                 FDescription = "";
                 FSize = 0;
+                // an abort asked for too late ends with the operation
+                FAbort = false;
+                FAbortDescription = "";
 
                 FRequest = wclObex.wcl_OBEX_OPCODE_RESERVED;
                 int Error = wclObex.DecodeError(OrigStatus);
@@ -412,6 +415,9 @@ namespace wclCommunication
                 // save the stream and clear it
                 Stream Stream = FStream;
                 FStream = null;
+                // an abort asked for too late ends with the operation
+                FAbort = false;
+                FAbortDescription = "";
 
                 int Error = wclObex.DecodeError(OrigStatus);
                 DoPutComplete(Error, Desc, Stream);
