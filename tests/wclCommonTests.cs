@@ -163,6 +163,32 @@ namespace wclTests
                     Assert.Equal(Instance, Changes[i].Instance);
                     Assert.Equal(i == 0, Changes[i].Inserted);
                 }
+
+                // the last receiver closes while the window thread broadcasts a change: holding
+                // the broadcaster's mutex lets the broadcast start first and end last
+                Assert.Equal(0, First.Open());
+                ManualResetEvent Held = new ManualResetEvent(false);
+                ManualResetEvent Go = new ManualResetEvent(false);
+                Thread Holder = new Thread(() =>
+                {
+                    IntPtr Mtx = wclHelpers.CreateMutex("WCL_MESSAGE_BROADCASTER_MUTEX", true);
+                    wclWinAPI.WaitForSingleObject(Mtx, wclWinAPI.INFINITE);
+                    Held.Set();
+                    Go.WaitOne();
+                    Thread.Sleep(200);
+                    wclWinAPI.ReleaseMutex(Mtx);
+                    wclWinAPI.CloseHandle(Mtx);
+                });
+                Holder.Start();
+                Held.WaitOne();
+                Thread Plug = new Thread(() => wclStandIn.PlugDevice(Interface, Class, Instance + "C"));
+                Plug.IsBackground = true;
+                Plug.Start();
+                Thread.Sleep(200);
+                Go.Set();
+                Assert.Equal(0, First.Close());
+                Assert.True(Plug.Join(5000), "the device change did not end");
+                Assert.True(Holder.Join(5000));
             });
         }
 

@@ -264,10 +264,15 @@ namespace wclCommon
           {
             if (FCfgMgrDll != IntPtr.Zero)
             {
-              // Runs on the window thread, so unregistering here cannot race with a callback
-              // already being handled by SendMessage.
-              FCM_Unregister_Notification(FDevNotify);
-              InitCfgMgrPointers();
+              // A callback may be waiting in SendMessage for this thread, and
+              // CM_Unregister_Notification waits for running callbacks, so another thread
+              // unregisters. The waiting callback is released once this window is gone.
+              IntPtr lNotify = FDevNotify;
+              ThreadPool.QueueUserWorkItem(delegate
+              {
+                FCM_Unregister_Notification(lNotify);
+                InitCfgMgrPointers();
+              });
             }
             else
               wclUser32.UnregisterDeviceNotification(FDevNotify);
@@ -717,8 +722,10 @@ namespace wclCommon
         //post termination request to thread
         wclUser32.PostMessage(FWnd, /*WM_CLOSE*/ 0x0010, IntPtr.Zero, IntPtr.Zero);
 
-        //wait for thread termination
-        FThread.Join();
+        //wait for thread termination, unless a broadcast from the window procedure disposes: the
+        //thread then ends by itself once WM_CLOSE is handled
+        if (FThread != Thread.CurrentThread)
+          FThread.Join();
         FThread = null;
       }
 

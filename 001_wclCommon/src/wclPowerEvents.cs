@@ -42,9 +42,10 @@ namespace wclCommon
 
     protected virtual void DoPowerStateChanged(wclPowerState State)
     {
-      if (FEvent != null)
+      wclPowerStateChangedEvent Event = FEvent;
+      if (Event != null)
       {
-        FEvent(this, State);
+        Event(this, State);
       }
     }
 

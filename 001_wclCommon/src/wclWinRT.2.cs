@@ -268,7 +268,7 @@ namespace wclCommon
 
             [PreserveSig]
             [return: MarshalAs(UnmanagedType.I4)]
-            void put_Completed([In] [MarshalAs(UnmanagedType.Interface)] IDeviceThumbnailAsyncOperationCompletedHandler handler);
+            int put_Completed([In] [MarshalAs(UnmanagedType.Interface)] IDeviceThumbnailAsyncOperationCompletedHandler handler);
 
             [PreserveSig]
             [return: MarshalAs(UnmanagedType.I4)]

@@ -145,11 +145,11 @@ public interface IBufferVectorView {
   /// GetMany copies at most capacity items starting at startIndex and reports how many it filled in
   /// actual; actual can be smaller than capacity near the end, and zero when startIndex equals the
   /// size. The items array must be allocated by the caller with room for capacity entries.
-  /// SizeParamIndex 0 points at startIndex, not at capacity, so the marshalled array length follows
-  /// startIndex; callers should take actual as the count of valid items.
+  /// SizeParamIndex 1 points at capacity, so the marshalled array length follows capacity; callers
+  /// should take actual as the count of valid items.
   /// </summary>
   [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
-  int  GetMany ( [In][MarshalAs(UnmanagedType.U4)] uint startIndex   , [In][MarshalAs(UnmanagedType.U4)] uint capacity , [In][MarshalAs(UnmanagedType.LPArray,ArraySubType=UnmanagedType.Interface,SizeParamIndex = 0)][Out] ref IBuffer[] items , [MarshalAs(UnmanagedType.U4)] out uint actual );
+  int  GetMany ( [In][MarshalAs(UnmanagedType.U4)] uint startIndex   , [In][MarshalAs(UnmanagedType.U4)] uint capacity , [In][MarshalAs(UnmanagedType.LPArray,ArraySubType=UnmanagedType.Interface,SizeParamIndex = 1)][Out] ref IBuffer[] items , [MarshalAs(UnmanagedType.U4)] out uint actual );
 }
 
 //****************************************************************
