@@ -73,7 +73,7 @@ namespace wclCommon
 
             [PreserveSig]
             [return: MarshalAs(UnmanagedType.I4)]
-            int GetMany([In] [MarshalAs(UnmanagedType.U4)] UInt32 startIndex, [In] [MarshalAs(UnmanagedType.U4)] UInt32 capacity, [In] [Out] [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.Interface, SizeParamIndex = 1)] ref IDeviceInformation items, [MarshalAs(UnmanagedType.U4)] out UInt32 actual);
+            int GetMany([In] [MarshalAs(UnmanagedType.U4)] UInt32 startIndex, [In] [MarshalAs(UnmanagedType.U4)] UInt32 capacity, [In] [Out] [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.Interface, SizeParamIndex = 1)] IDeviceInformation[] items, [MarshalAs(UnmanagedType.U4)] out UInt32 actual);
         }
         [ComImport]
         [Guid("F717FC56-DE6B-487F-8376-0180ACA69963")]

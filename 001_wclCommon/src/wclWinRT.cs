@@ -149,7 +149,7 @@ public interface IBufferVectorView {
   /// should take actual as the count of valid items.
   /// </summary>
   [ MethodImpl( MethodImplOptions.PreserveSig ) ][return: MarshalAs( UnmanagedType.I4 )]
-  int  GetMany ( [In][MarshalAs(UnmanagedType.U4)] uint startIndex   , [In][MarshalAs(UnmanagedType.U4)] uint capacity , [In][MarshalAs(UnmanagedType.LPArray,ArraySubType=UnmanagedType.Interface,SizeParamIndex = 1)][Out] ref IBuffer[] items , [MarshalAs(UnmanagedType.U4)] out uint actual );
+  int  GetMany ( [In][MarshalAs(UnmanagedType.U4)] uint startIndex   , [In][MarshalAs(UnmanagedType.U4)] uint capacity , [In][MarshalAs(UnmanagedType.LPArray,ArraySubType=UnmanagedType.Interface,SizeParamIndex = 1)][Out] IBuffer[] items , [MarshalAs(UnmanagedType.U4)] out uint actual );
 }
 
 //****************************************************************
