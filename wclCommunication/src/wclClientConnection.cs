@@ -89,7 +89,7 @@ using wclCommon;
                     // A success reason here means the user cancelled while connecting, so a
                     // non-success code is reported instead.
                     if (Reason == wclErrors.WCL_E_SUCCESS)
-                        DoConnect(196614);
+                        DoConnect(wclConnectionErrors.WCL_E_CONNECTION_TERMINATED_BY_USER);
                     else
                         DoConnect(Reason);
                     break;
@@ -113,7 +113,7 @@ using wclCommon;
         protected override void MessageReceived(wclMessage Message)
         {
             base.MessageReceived(Message);
-            if (Message.Category == 9)
+            if (Message.Category == wclMessage.WCL_MSG_CATEGORY_CONNECTION)
             {
                 switch (Message.Id)
                 {
@@ -210,14 +210,14 @@ using wclCommon;
                 FDisconnectEvent = wclWinAPI.CreateEvent(IntPtr.Zero, true, false, null);
                 if (FDisconnectEvent == IntPtr.Zero)
                 {
-                    Res = 196610;
+                    Res = wclConnectionErrors.WCL_E_CONNECTION_UNABLE_CREATE_TERMINATE_EVENT;
                 }
                 else
                 {
                     FConnectedEvent = wclWinAPI.CreateEvent(IntPtr.Zero, true, false, null);
                     if (FConnectedEvent == IntPtr.Zero)
                     {
-                        Res = 196611;
+                        Res = wclConnectionErrors.WCL_E_CONNECTION_UNABLE_CREATE_CONNECTION_COMPLETE_EVENT;
                     }
                     else
                     {
@@ -228,7 +228,7 @@ using wclCommon;
                         }
                         catch (Exception)
                         {
-                            Res = 196612;
+                            Res = wclConnectionErrors.WCL_E_CONNECTION_UNABLE_START_COMMUNICATION;
                         }
 
                         if (Res == wclErrors.WCL_E_SUCCESS)

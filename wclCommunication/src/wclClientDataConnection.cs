@@ -27,7 +27,7 @@ using wclCommon;
         {
             byte[] Data;
             base.MessageReceived(Message);
-            if (Message.Category == 9)
+            if (Message.Category == wclMessage.WCL_MSG_CATEGORY_CONNECTION)
             {
                 switch (Message.Id)
                 {

@@ -121,7 +121,7 @@ namespace wclCommunication
             IntPtr ActionDoneEvent = wclWinAPI.CreateEvent(IntPtr.Zero, true, false, null);
             if (ActionDoneEvent == IntPtr.Zero)
             {
-                return 196615;
+                return wclConnectionErrors.WCL_E_CONNECTION_UNABLE_CREATE_INIT_EVENT;
             }
 
             // set the event result to Success
@@ -152,11 +152,11 @@ namespace wclCommunication
                 }
                 else if (Waited == 1)
                 {
-                    Result = 196616;
+                    Result = wclConnectionErrors.WCL_E_CONNECTION_CLOSED;
                 }
                 else
                 {
-                    Result = 196617;
+                    Result = wclConnectionErrors.WCL_E_CONNECTION_UNEXPECTED;
                 }
             }
 
@@ -169,22 +169,22 @@ namespace wclCommunication
         protected override void MessageReceived(wclMessage Message)
         {
             base.MessageReceived(Message);
-            if (Message.Category == 9)
+            if (Message.Category == wclMessage.WCL_MSG_CATEGORY_CONNECTION)
             {
                 switch (Message.Id)
                 {
-                    case 4:
+                    case wclConnectionMessage.WCL_MSG_ID_CONNECTION_CLIENT_ACCEPT:
 
                         // Preset to an error code so that it stays in force if Accept throws; the
                         // exception itself is swallowed.
-                        int Result = 196618;
+                        int Result = wclConnectionErrors.WCL_E_CONNECTION_UNABLE_CREATE_OR_INIT_CLIENT;
                         wclServerClientConnection Client;
 
                         // Accepts are refused once Close has moved the state to ssClosing, so no
                         // client joins the list while it is being emptied.
                         if (FState != wclServerState.ssListening)
                         {
-                            Result = 196609;
+                            Result = wclConnectionErrors.WCL_E_CONNECTION_NOT_ACTIVE;
                         }
                         else
                         {
@@ -210,7 +210,7 @@ namespace wclCommunication
                             }
                             else
                             {
-                                Result = 196619;
+                                Result = wclConnectionErrors.WCL_E_CONNECTION_UNABLE_FIND_CLIENT_CLASS;
                             }
                         }
 
@@ -285,10 +285,10 @@ namespace wclCommunication
         public int Close()
         {
             // Only a listening server can be closed. Calling this on a closed or preparing server
-            // returns 196616 and changes nothing.
+            // returns WCL_E_CONNECTION_CLOSED and changes nothing.
             if (FState != wclServerState.ssListening)
             {
-                return 196616;
+                return wclConnectionErrors.WCL_E_CONNECTION_CLOSED;
             }
 
             InternalClose(0);
@@ -300,10 +300,11 @@ namespace wclCommunication
         {
             if (FState != wclServerState.ssClosed)
             {
-                return 196608;
+                return wclConnectionErrors.WCL_E_CONNECTION_ACTIVE;
             }
 
-            // ssPreparing makes a second Listen call fail with 196608 until this one has finished.
+            // ssPreparing makes a second Listen call fail with WCL_E_CONNECTION_ACTIVE until this one
+            // has finished.
             FState = wclServerState.ssPreparing;
 
             int Result = this.Receiver.Open();
@@ -313,7 +314,7 @@ namespace wclCommunication
                 FCloseEvent = wclWinAPI.CreateEvent(IntPtr.Zero, true, false, null);
                 if (FCloseEvent == IntPtr.Zero)
                 {
-                    Result = 196610;
+                    Result = wclConnectionErrors.WCL_E_CONNECTION_UNABLE_CREATE_TERMINATE_EVENT;
                 }
                 else
                 {
@@ -321,7 +322,7 @@ namespace wclCommunication
                     FThreadInitDoneEvent = wclWinAPI.CreateEvent(IntPtr.Zero, true, false, null);
                     if (FThreadInitDoneEvent == IntPtr.Zero)
                     {
-                        Result = 196615;
+                        Result = wclConnectionErrors.WCL_E_CONNECTION_UNABLE_CREATE_INIT_EVENT;
                     }
                     else
                     {
@@ -331,7 +332,7 @@ namespace wclCommunication
                         }
                         catch
                         {
-                            Result = 196612;
+                            Result = wclConnectionErrors.WCL_E_CONNECTION_UNABLE_START_COMMUNICATION;
                         }
 
                         if (Result == 0)
@@ -565,11 +566,11 @@ namespace wclCommunication
         protected override void MessageReceived(wclMessage Message)
         {
             base.MessageReceived(Message);
-            if (Message.Category == 9)
+            if (Message.Category == wclMessage.WCL_MSG_CATEGORY_CONNECTION)
             {
                 switch (Message.Id)
                 {
-                    case 1:
+                    case wclConnectionMessage.WCL_MSG_ID_CONNECTION_DATA:
 
                         // Data still queued when the client has disconnected is dropped.
                         if (!Disconnected)
@@ -595,10 +596,11 @@ namespace wclCommunication
         // This function must be overriden to accept only appropriate server connection objects
         internal override int Accept(wclServerConnection Server, object Params)
         {
-            // A data client can only be accepted by a data server; any other server gets 65536.
+            // A data client can only be accepted by a data server; any other server gets
+            // WCL_E_INVALID_ARGUMENT.
             if (!(Server is wclServerDataConnection))
             {
-                return 65536;
+                return wclErrors.WCL_E_INVALID_ARGUMENT;
             }
 
             return base.Accept(Server, Params);
@@ -634,7 +636,7 @@ namespace wclCommunication
 
             if (Disconnected)
             {
-                return 196609;
+                return wclConnectionErrors.WCL_E_CONNECTION_NOT_ACTIVE;
             }
 
             return HalGetReadBufferSize(out Size);
@@ -646,7 +648,7 @@ namespace wclCommunication
 
             if (Disconnected)
             {
-                return 196609;
+                return wclConnectionErrors.WCL_E_CONNECTION_NOT_ACTIVE;
             }
 
             return HalGetWriteBufferSize(out Size);
@@ -656,7 +658,7 @@ namespace wclCommunication
         {
             if (Disconnected)
             {
-                return 196609;
+                return wclConnectionErrors.WCL_E_CONNECTION_NOT_ACTIVE;
             }
 
             return HalSetReadBufferSize(Size);
@@ -666,7 +668,7 @@ namespace wclCommunication
         {
             if (Disconnected)
             {
-                return 196609;
+                return wclConnectionErrors.WCL_E_CONNECTION_NOT_ACTIVE;
             }
 
             return HalSetWriteBufferSize(Size);
@@ -678,13 +680,13 @@ namespace wclCommunication
 
             if (Disconnected)
             {
-                return 196609;
+                return wclConnectionErrors.WCL_E_CONNECTION_NOT_ACTIVE;
             }
 
-            // Null or empty data is rejected with 65536 before HalWrite is reached.
+            // Null or empty data is rejected with WCL_E_INVALID_ARGUMENT before HalWrite is reached.
             if ((Data == null) || (Data.Length == 0))
             {
-                return 65536;
+                return wclErrors.WCL_E_INVALID_ARGUMENT;
             }
 
             return HalWrite(Data, out Written);
@@ -863,13 +865,13 @@ namespace wclCommunication
 
         /// <summary>
         /// Sends all of Data through WriteData, which may take only part of it on each call.
-        /// Returns 65536 for null or empty data, otherwise the first failure or 0.
+        /// Returns WCL_E_INVALID_ARGUMENT for null or empty data, otherwise the first failure or 0.
         /// </summary>
         protected int Write(byte[] Data)
         {
             if ((Data == null) || (Data.Length == 0))
             {
-                return 65536;
+                return wclErrors.WCL_E_INVALID_ARGUMENT;
             }
 
             // eventually write all the data
@@ -935,7 +937,7 @@ namespace wclCommunication
         #region Protected methods
 
         /// <summary>
-        /// Detaches in both directions; after this, WriteData returns 196616.
+        /// Detaches in both directions; after this, WriteData returns WCL_E_CONNECTION_CLOSED.
         /// </summary>
         override protected void Free()
         {
@@ -951,7 +953,7 @@ namespace wclCommunication
             }
 
             Written = 0;
-            return 196616;
+            return wclConnectionErrors.WCL_E_CONNECTION_CLOSED;
         }
 
         #endregion Protected methods
@@ -997,7 +999,7 @@ namespace wclCommunication
 
         /// <summary>
         /// Detaching in both directions makes the connection route its data back to OnData, and
-        /// makes later writes here return 196616.
+        /// makes later writes here return WCL_E_CONNECTION_CLOSED.
         /// </summary>
         override protected void Free()
         {
@@ -1013,7 +1015,7 @@ namespace wclCommunication
             }
 
             Written = 0;
-            return 196616;
+            return wclConnectionErrors.WCL_E_CONNECTION_CLOSED;
         }
 
         #endregion Protected methods

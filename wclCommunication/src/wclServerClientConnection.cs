@@ -70,7 +70,7 @@ using wclCommon;
         protected override void MessageReceived(wclMessage Message)
         {
             base.MessageReceived(Message);
-            if (Message.Category == 9)
+            if (Message.Category == wclMessage.WCL_MSG_CATEGORY_CONNECTION)
             {
                 switch (Message.Id)
                 {
@@ -112,7 +112,7 @@ using wclCommon;
                 FDisconnectEvent = wclWinAPI.CreateEvent(IntPtr.Zero, true, false, null);
                 if (FDisconnectEvent == IntPtr.Zero)
                 {
-                    Res = 196610;
+                    Res = wclConnectionErrors.WCL_E_CONNECTION_UNABLE_CREATE_TERMINATE_EVENT;
                 }
                 else
                 {
@@ -121,7 +121,7 @@ using wclCommon;
                     FThreadInitDoneEvent = wclWinAPI.CreateEvent(IntPtr.Zero, true, false, null);
                     if (FThreadInitDoneEvent == IntPtr.Zero)
                     {
-                        Res = 196615;
+                        Res = wclConnectionErrors.WCL_E_CONNECTION_UNABLE_CREATE_INIT_EVENT;
                     }
                     else
                     {
@@ -131,7 +131,7 @@ using wclCommon;
                         }
                         catch (Exception)
                         {
-                            Res = 196612;
+                            Res = wclConnectionErrors.WCL_E_CONNECTION_UNABLE_START_COMMUNICATION;
                         }
 
                         if (Res == wclErrors.WCL_E_SUCCESS)
@@ -208,7 +208,7 @@ using wclCommon;
 	    public int Disconnect()
         {
             if (FDisconnected)
-                return 196616;
+                return wclConnectionErrors.WCL_E_CONNECTION_CLOSED;
 
             InternalDisconnect(wclErrors.WCL_E_SUCCESS);
             return wclErrors.WCL_E_SUCCESS;
