@@ -102,7 +102,7 @@ namespace wclCommon
 
           // SendMessage blocks until WndProc has read the structure, so freeing the buffer right
           // afterwards is allowed.
-          wclUser32.SendMessage(Context, /*WM_DEVICECHANGE*/ 0x0219, lParam, lPrm);
+          wclUser32.SendMessage(Context, wclUser32.WM_DEVICECHANGE, lParam, lPrm);
 
           Marshal.FreeHGlobal(lPrm);
         }
@@ -252,13 +252,13 @@ namespace wclCommon
       switch (uMsg)
       {
         //if need to close
-        case /*WM_CLOSE*/ 0x0010:
+        case wclUser32.WM_CLOSE:
           //destroy window that will terminate thread
           wclUser32.wclDestroyWindow(FWnd);
           break;
 
         //upon destruction
-        case /*WM_DESTROY*/ 0x0002:
+        case wclUser32.WM_DESTROY:
           //unregister device change notification
           if (FDevNotify != IntPtr.Zero)
           {
@@ -281,7 +281,7 @@ namespace wclCommon
           }
 
           //restore procedure and reset pointers
-          wclUser32.SetWindowLong(FWnd, /*GWLP_WNDPROC*/ -4, FOldWndProc);
+          wclUser32.SetWindowLong(FWnd, wclUser32.GWL_WNDPROC, FOldWndProc);
           FOldWndProc = IntPtr.Zero;
           FWndProc = null;
 
@@ -292,7 +292,7 @@ namespace wclCommon
           break;
 
         //if device changed
-        case /*WM_DEVICECHANGE*/ 0x0219:
+        case wclUser32.WM_DEVICECHANGE:
           if (wParam.ToInt32() == /*DBT_DEVICEARRIVAL*/ 0x8000 ||
               wParam.ToInt32() == /*DBT_DEVICEREMOVECOMPLETE*/ 0x8004)
           {
@@ -430,7 +430,7 @@ namespace wclCommon
         { 
           //subclass it
           FWndProc = WndProc;
-          FOldWndProc = wclUser32.SetWindowLong(FWnd, /*GWLP_WNDPROC*/ -4,
+          FOldWndProc = wclUser32.SetWindowLong(FWnd, wclUser32.GWL_WNDPROC,
             Marshal.GetFunctionPointerForDelegate(FWndProc));
           FError = 0;
         }
@@ -596,7 +596,7 @@ namespace wclCommon
     internal static int Subscribe(wclMessageReceiver Receiver) 
     {
         if (Receiver == null)
-            return 0x00010000;
+            return wclErrors.WCL_E_INVALID_ARGUMENT;
 
         IntPtr hMtx = wclHelpers.CreateMutex(WCL_MESSAGE_BROADCASTER_MUTEX, true, false);
         if (hMtx == IntPtr.Zero)
@@ -632,7 +632,7 @@ namespace wclCommon
     internal static int Unsubscribe(wclMessageReceiver Receiver) 
     {
         if (Receiver == null)
-            return 0x00010000;
+            return wclErrors.WCL_E_INVALID_ARGUMENT;
 
         IntPtr hMtx = wclHelpers.CreateMutex(WCL_MESSAGE_BROADCASTER_MUTEX, true, false);
         if (hMtx == IntPtr.Zero)
@@ -720,7 +720,7 @@ namespace wclCommon
       	UnregisterPowerChanges();
 
         //post termination request to thread
-        wclUser32.PostMessage(FWnd, /*WM_CLOSE*/ 0x0010, IntPtr.Zero, IntPtr.Zero);
+        wclUser32.PostMessage(FWnd, wclUser32.WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
 
         //wait for thread termination, unless a broadcast from the window procedure disposes: the
         //thread then ends by itself once WM_CLOSE is handled
@@ -752,7 +752,7 @@ namespace wclCommon
     public static int Broadcast(wclMessage Message) 
     {
         if (Message == null)
-            return 0x00010000;
+            return wclErrors.WCL_E_INVALID_ARGUMENT;
 
         IntPtr hMtx = wclHelpers.CreateMutex(WCL_MESSAGE_BROADCASTER_MUTEX, true, false);
         if (hMtx == IntPtr.Zero)

@@ -382,7 +382,7 @@ namespace wclCommon
     {
       if (FKind == wclMessageSynchronizationKind.skApc)
       {
-        while (wclWinAPI.SleepEx((UInt32)0, true) == wclErrors.WAIT_IO_COMPLETION) ;
+        while (wclWinAPI.SleepEx(0, true) == wclErrors.WAIT_IO_COMPLETION) ;
 
         wclWinAPI.CloseHandle(FThreadHandle);
         FThreadHandle = IntPtr.Zero;
@@ -649,7 +649,7 @@ namespace wclCommon
     {
       if (Message == null)
       {
-        return 65536;
+        return wclErrors.WCL_E_INVALID_ARGUMENT;
       }
 
       // The lock is held across the listening check, the queue add and Synchronize, so Close
