@@ -501,7 +501,7 @@ namespace wclCommunication
 
             ushort Pos = 7;
             // check if we need to add the target id
-            wclObex.AddTaget(Target, ref Buffer, ref Pos);
+            wclObex.AddTarget(Target, ref Buffer, ref Pos);
 
             // check if we need to add the who id
             wclObex.AddWho(Who, ref Buffer, ref Pos);
@@ -645,12 +645,8 @@ namespace wclCommunication
             wclObex.AddConnectionId(FConnectionId, ref Buffer, ref Pos);
 
             // check if we need to add the file body length
-            uint FileLen;
             if ((FStream != null) && (FStream.Length > 0))
-            {
-                FileLen = (uint)FStream.Length;
-                wclObex.AddLength(FileLen, ref Buffer, ref Pos);
-            }
+                wclObex.AddLength((uint)FStream.Length, ref Buffer, ref Pos);
 
             // check if we need to add the file name
             if (Name == "")
@@ -691,7 +687,7 @@ namespace wclCommunication
             if ((FStream != null) && (FStream.Length == 0))
             {
                 // add the last request indicator without any send data
-                Buffer[Pos] = (byte)wclObex.wcl_OBEX_HEADER_END_BODY;
+                Buffer[Pos] = wclObex.wcl_OBEX_HEADER_END_BODY;
                 Buffer[Pos + 1] = 0;
                 Buffer[Pos + 2] = 3;
             }
@@ -823,7 +819,7 @@ namespace wclCommunication
                 if ((FBufferSize == 0) && (FBuffer == null))
                     break;
 
-                uint AddBufLen = (uint)(FBufferSize - ResLen);
+                uint AddBufLen = FBufferSize - ResLen;
                 // check if the client abort the operation doing
                 if (AddBufLen == 0)
                 {

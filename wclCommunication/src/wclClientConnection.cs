@@ -80,10 +80,9 @@ using wclCommon;
             FConnectedEvent = IntPtr.Zero;
 
 		    FState = wclClientState.csDisconnected;
-		    wclClientState ovalue = OldState;
             // The old state decides which event fires: a connection that never completed reports a
             // failed connect, an established one reports a disconnect.
-            switch (ovalue)
+            switch (OldState)
             {
                 case wclClientState.csConnecting:
                     // A success reason here means the user cancelled while connecting, so a

@@ -129,7 +129,7 @@ namespace wclCommunication
                 AddHeader(wcl_OBEX_HEADER_TYPE, Encoding.ASCII.GetBytes(Mime + "\0"), ref Buffer, ref Pos);
         }
 
-        public static void AddTaget(Guid Target, ref byte[] Buffer, ref ushort Pos)
+        public static void AddTarget(Guid Target, ref byte[] Buffer, ref ushort Pos)
         {
             if (Target != Guid.Empty)
                 AddHeader(wcl_OBEX_HEADER_TARGET, Target.ToByteArray(true), ref Buffer, ref Pos);
